@@ -34,8 +34,10 @@ public class JanelaTests {
       j.Show();
       Assert.True(Ate(() => j.Visible && !j.Controls.OfType<Splash>().Any()), "a janela nao apareceu");
       teste();
-    } finally { if (!j.IsDisposed) j.Close(); Ate(() => Estado(47321) == null && Estado(47322) == null); }
+    } finally { Fechar(j); }
   }
+  // Closes the window if a test left it open, and waits until no server answers, so none is left behind.
+  static void Fechar(Form j) { if (!j.IsDisposed) j.Close(); Ate(() => Estado(47321) == null && Estado(47322) == null); }
 
   [Fact]
   public void Inicia_mostra_a_loja_e_fechar_para_o_servidor() {
@@ -125,7 +127,7 @@ public class JanelaTests {
       j.Show();
       Assert.True(Ate(() => j.IsDisposed));
       Assert.Null(Estado(47321));
-    } finally { if (!j.IsDisposed) j.Close(); }
+    } finally { Fechar(j); }
   }
 
   class Moldura : Janela {
