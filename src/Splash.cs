@@ -81,6 +81,7 @@ class Splash : Control {
     using (var b = new SolidBrush(Color.FromArgb(205, 191, 143)))
       g.DrawString("CARREGANDO" + new string('.', passo), f, b,
                    new RectangleF(0, byy + 12, Width, 20), car);
+    car.Dispose();
   }
 
   protected override void Dispose(bool disposing) {
