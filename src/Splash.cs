@@ -47,7 +47,7 @@ class Splash : Control {
     if (asa != null) g.DrawImage(asa, cx - aw / 2, cy - 96, aw, ah);
 
     // "LORRAVEL GAMES" — branco + dourado
-    var car = new StringFormat { Alignment = StringAlignment.Center };
+    var centro = new StringFormat { Alignment = StringAlignment.Center };
     using (var f = new Font("Segoe UI", 21, FontStyle.Bold))
     using (var bBranco = new SolidBrush(Color.White))
     using (var bOuro = new SolidBrush(Color.FromArgb(245, 197, 66))) {
@@ -64,7 +64,7 @@ class Splash : Control {
     using (var f = new Font("Segoe UI", 7.5f, FontStyle.Bold))
     using (var b = new SolidBrush(Color.FromArgb(156, 143, 99)))
       g.DrawString("P L A Y   A B O V E   T H E   R E S T .", f, b,
-                   new RectangleF(0, cy + 60, Width, 20), car);
+                   new RectangleF(0, cy + 60, Width, 20), centro);
 
     // barra de progresso (a trilha se move sozinha)
     int bw = 200, bx = cx - bw / 2, byy = cy + 96, tam = 84;
@@ -80,8 +80,8 @@ class Splash : Control {
     using (var f = new Font("Segoe UI", 8.5f, FontStyle.Bold))
     using (var b = new SolidBrush(Color.FromArgb(205, 191, 143)))
       g.DrawString("CARREGANDO" + new string('.', passo), f, b,
-                   new RectangleF(0, byy + 12, Width, 20), car);
-    car.Dispose();
+                   new RectangleF(0, byy + 12, Width, 20), centro);
+    centro.Dispose();
   }
 
   protected override void Dispose(bool disposing) {
