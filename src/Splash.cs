@@ -67,20 +67,20 @@ class Splash : Control {
                    new RectangleF(0, cy + 60, Width, 20), centro);
 
     // barra de progresso (a trilha se move sozinha)
-    int bw = 200, bx = cx - bw / 2, byy = cy + 96, tam = 84;
+    int bw = 200, bx = cx - bw / 2, by = cy + 96, tam = 84;
     using (var b = new SolidBrush(Color.FromArgb(38, 31, 14)))
-      g.FillRectangle(b, bx, byy, bw, 3);
+      g.FillRectangle(b, bx, by, bw, 3);
     // passo / 3.0 maps 0..3 onto 0..1, so the 84 px segment slides across the 116 px left over in
     // the 200 px track, and at passo 3 it sits flush right.
     int desl = bx + (int)((bw - tam) * (passo / 3.0));
     using (var b = new SolidBrush(Color.FromArgb(245, 197, 66)))
-      g.FillRectangle(b, desl, byy, tam, 3);
+      g.FillRectangle(b, desl, by, tam, 3);
 
     // rótulo do status, com as reticências andando
     using (var f = new Font("Segoe UI", 8.5f, FontStyle.Bold))
     using (var b = new SolidBrush(Color.FromArgb(205, 191, 143)))
       g.DrawString("CARREGANDO" + new string('.', passo), f, b,
-                   new RectangleF(0, byy + 12, Width, 20), centro);
+                   new RectangleF(0, by + 12, Width, 20), centro);
     centro.Dispose();
   }
 
