@@ -216,7 +216,7 @@ class Janela : Form {
     while (DateTime.Now < fim) {
       // Any successful response within 1500 ms means the server is ready. Failures and error
       // statuses throw, and the poll retries after 250 ms.
-      try { var r = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + porta + "/l/estado");
+      try { var r = WebRequest.Create("http://127.0.0.1:" + porta + "/l/estado");
             r.Timeout = 1500; using (r.GetResponse()) return true; }
       catch { Thread.Sleep(250); }
     }
